@@ -10,6 +10,7 @@ namespace M3Preweld
 
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             int rows = 77;
             int blanks = 2;
             int fontidbase = 256;
