@@ -66,6 +66,16 @@ namespace M3Preweld.Tests
             return output.ToString();
         }
 
+        /// <summary>
+        /// Runs the program on inputs with the given names lines and returns one output file.
+        /// </summary>
+        static byte[] Weld(string output, params (int line, string text)[] lines)
+        {
+            string dir = MakeInputs(lines);
+            Run(dir);
+            return File.ReadAllBytes(Path.Combine(dir, output));
+        }
+
         static byte[] Entry(byte[] roll, int line) => roll.Skip(line * 8).Take(8).ToArray();
 
         [Fact]
@@ -87,10 +97,7 @@ namespace M3Preweld.Tests
         [Fact]
         public void RollEntriesForValueLinesAndLine44()
         {
-            string dir = MakeInputs((0, "*0123ABC"), (44, "AB"));
-            Run(dir);
-
-            byte[] roll = File.ReadAllBytes(Path.Combine(dir, "data_castroll_table.bin"));
+            byte[] roll = Weld("data_castroll_table.bin", (0, "*0123ABC"), (44, "AB"));
             // A `*` line holds its value and takes no tiles, so line 1 still starts at tile 256.
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0xBC, 0x3A, 0x12, 0x00 }, Entry(roll, 0));
             Assert.Equal(new byte[] { 1, 0, 0x00, 0x01, 1, 0, 5, 0 }, Entry(roll, 1));
@@ -101,10 +108,7 @@ namespace M3Preweld.Tests
         [Fact]
         public void GlyphLookup()
         {
-            string dir = MakeInputs((0, "~a a"), (1, "Z"), (2, "é"));
-            Run(dir);
-
-            byte[] roll = File.ReadAllBytes(Path.Combine(dir, "data_castroll_table.bin"));
+            byte[] roll = Weld("data_castroll_table.bin", (0, "~a a"), (1, "Z"), (2, "é"));
             // "~": upper-cased SATURN entries, and space as 0x9E: 9 + 6 + 9 pixels.
             Assert.Equal(new byte[] { 1, 0, 0x00, 0x01, 2, 0, 24, 0 }, Entry(roll, 0));
             // A character missing from the table is glyph 0, 3 pixels wide.
@@ -116,10 +120,7 @@ namespace M3Preweld.Tests
         [Fact]
         public void GlyphSpillsAcrossTileEdge()
         {
-            string dir = MakeInputs((0, "BB"));
-            Run(dir);
-
-            byte[] gfx = File.ReadAllBytes(Path.Combine(dir, "font_castroll.bin"));
+            byte[] gfx = Weld("font_castroll.bin", (0, "BB"));
             // The second 12-pixel glyph starts at pixel 12: 4 pixels in the first tile, 8 in the next.
             for (int y = 0; y < 16; y++)
             {
@@ -131,12 +132,9 @@ namespace M3Preweld.Tests
         [Fact]
         public void ClosingLinesTileMap()
         {
-            string dir = MakeInputs((77, "AB"), (78, "A"));
-            Run(dir);
-
             // Tiles 0-76 are the roll's; the first closing line has tiles 77 and 78, the second 79.
             Assert.Equal(new byte[] { 8, 0, 0x4D, 0x01, 0x4E, 0x01, 0xFF, 0xFF, 0x4F, 0x01, 0xFF, 0xFF },
-                File.ReadAllBytes(Path.Combine(dir, "text_sleep.bin")));
+                Weld("text_sleep.bin", (77, "AB"), (78, "A")));
         }
 
         [Fact]
