@@ -64,7 +64,7 @@ namespace M3Preweld
                 Console.WriteLine(text);
                 // A line starting with "*" writes a type-0 roll entry carrying a 7-digit hex
                 // value, and gets no graphics.
-                if (text.Substring(0, 1).Equals("*"))
+                if (text.StartsWith('*'))
                 {
                     if (l < rows)
                     {
@@ -83,7 +83,7 @@ namespace M3Preweld
                     }
                     // A leading "~" switches glyph lookup to the "SATURN" table entries for this
                     // line only.
-                    if (text.Substring(0, 1).Equals("~"))
+                    if (text.StartsWith('~'))
                     {
                         doSaturnFont = true;
                         text = text.Substring(1);

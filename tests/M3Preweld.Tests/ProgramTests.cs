@@ -97,12 +97,14 @@ namespace M3Preweld.Tests
         [Fact]
         public void RollEntriesForValueLinesAndLine44()
         {
-            byte[] roll = Weld("data_castroll_table.bin", (0, "*0123ABC"), (44, "AB"));
+            byte[] roll = Weld("data_castroll_table.bin", (0, "*0123ABC"), (2, ""), (44, "AB"));
             // A `*` line holds its value and takes no tiles, so line 1 still starts at tile 256.
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0xBC, 0x3A, 0x12, 0x00 }, Entry(roll, 0));
             Assert.Equal(new byte[] { 1, 0, 0x00, 0x01, 1, 0, 5, 0 }, Entry(roll, 1));
+            // An empty line is a type-1 entry of no tiles and no width.
+            Assert.Equal(new byte[] { 1, 0, 0x01, 0x01, 0, 0, 0, 0 }, Entry(roll, 2));
             // Line 44 is 17 pixels wide, in 2 tiles, at offset 120 - 17 / 2.
-            Assert.Equal(new byte[] { 1, 0, 0x2B, 0x01, 2, 0, 112, 0 }, Entry(roll, 44));
+            Assert.Equal(new byte[] { 1, 0, 0x2A, 0x01, 2, 0, 112, 0 }, Entry(roll, 44));
         }
 
         [Fact]
