@@ -119,10 +119,10 @@ namespace M3Preweld
                         Array.Resize(ref nametable, 2 + vbump * 2 + 2);
                         for(int i = 0; i < vbump; i++)
                         {
-                            nametable[i*2 + 2] = (byte)((vindex + i + 0x000) & 0xFF);
-                            // The high byte is taken from the index plus 0x100, while the low byte
-                            // uses the plain index.
-                            nametable[i*2 + 3] = (byte)(((vindex + i + 0x100) >> 8) & 0xFF);
+                            nametable[i*2 + 2] = (byte)((vindex + i) & 0xFF);
+                            // The high byte is taken from the index plus fontidbase, while the low
+                            // byte uses the plain index.
+                            nametable[i*2 + 3] = (byte)(((vindex + i + fontidbase) >> 8) & 0xFF);
                         }
                         nametable[0] = (byte)((2 + vbump * 2 + 2) & 0xFF);
                         nametable[1] = (byte)(((2 + vbump * 2 + 2) >> 8) & 0xFF);
@@ -138,8 +138,8 @@ namespace M3Preweld
                         Array.Resize(ref nametable, nametable.Length + vbump * 2 + 2);
                         for (int i = 0; i < vbump; i++)
                         {
-                            nametable[i * 2 + tblock + 0] = (byte)((vindex + i + 0x000) & 0xFF);
-                            nametable[i * 2 + tblock + 1] = (byte)(((vindex + i + 0x100) >> 8) & 0xFF);
+                            nametable[i * 2 + tblock + 0] = (byte)((vindex + i) & 0xFF);
+                            nametable[i * 2 + tblock + 1] = (byte)(((vindex + i + fontidbase) >> 8) & 0xFF);
                         }
                         nametable[nametable.Length - 2] = 0xFF;
                         nametable[nametable.Length - 1] = 0xFF;
