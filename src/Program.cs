@@ -234,7 +234,6 @@ namespace M3Preweld
             fbuf[row * 2] = (byte)((val >> 8) & 0xFF);
         }
 
-        static bool quoteflag = false;
         static bool doSaturnFont = false;
 
         /// <summary>
