@@ -132,9 +132,8 @@ namespace M3Preweld
                     }
                     else if (l == rows + 1)
                     {
-                        // The second closing line is appended at tblock, which overwrites the
-                        // first block's 0xFFFF terminator. A new terminator then goes at the very
-                        // end.
+                        // The second closing line is appended at tblock, just after the first
+                        // block's 0xFFFF terminator, and gets its own terminator at the very end.
                         Array.Resize(ref nametable, nametable.Length + vbump * 2 + 2);
                         for (int i = 0; i < vbump; i++)
                         {
